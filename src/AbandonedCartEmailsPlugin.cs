@@ -39,7 +39,7 @@ namespace MelveVo.Plugin.Misc.AbandonedCartEmails
         #region Methods
         public override string GetConfigurationPageUrl()
         {
-            return fx.GetStoreLocation() + "Admin/AbandonedCartEmails/Configure";
+            return fx.GetStoreLocation() + "Admin/AbandonedCartEmailsSettings/Configure";
         }
        
       
@@ -89,7 +89,7 @@ namespace MelveVo.Plugin.Misc.AbandonedCartEmails
                 Title = await localizationService.GetResourceAsync("Plugins.MelveVo.Config"),
                 ControllerName="",
                 ActionName="",
-                Url="/Admin/AbandonedCartEmails/Configure",
+                Url="/Admin/AbandonedCartEmailsSettings/Configure",
                 Visible = true,
                 RouteValues = new RouteValueDictionary() { { "area", null } },
                 SystemName = "MelveVo.Plugin.Admin.CartsWishlists.Configure",
@@ -101,7 +101,7 @@ namespace MelveVo.Plugin.Misc.AbandonedCartEmails
                 Title = await localizationService.GetResourceAsync("MelveVo.Plugin.Admin.GDPR.Log"),
                 ControllerName="",
                 ActionName="",
-                Url="/Admin/AbandonedVartEmails/Log",
+                Url="/Admin/AbandonedCartEmails/List",
                 Visible = true,
                 RouteValues = new RouteValueDictionary() { { "area", null } },
                 SystemName = "MelveVo.Plugin.Admin.CartsWishlists.Log",
@@ -143,14 +143,14 @@ namespace MelveVo.Plugin.Misc.AbandonedCartEmails
             await EngineContext.Current.Resolve<ISettingService>().SaveSettingAsync(settings);
 
             var scheduleTaskService = EngineContext.Current.Resolve<IScheduleTaskService>();
-            var task = await scheduleTaskService.GetTaskByTypeAsync(AbandonedCartEmailsDefaults.ScheduleTask);
+            var task = await scheduleTaskService.GetTaskByTypeAsync(AbandonedCartEmailsDefaults.TaskType);
             if (task == null)
             {
                 task = new ScheduleTask
                 {
                     Name = "Abandoned cart resending task",
                     Seconds = 900,
-                    Type = AbandonedCartEmailsDefaults.ScheduleTask,
+                    Type = AbandonedCartEmailsDefaults.TaskType,
                     Enabled = true,
                     StopOnError = false
                 };
@@ -198,13 +198,13 @@ namespace MelveVo.Plugin.Misc.AbandonedCartEmails
 
 
             var scheduleTaskService = EngineContext.Current.Resolve<IScheduleTaskService>();
-            var task = await scheduleTaskService.GetTaskByTypeAsync("MelveVo.Plugin.Misc.AbandonedCartEmails.SendMessageSchedule");
+            var task = await scheduleTaskService.GetTaskByTypeAsync(AbandonedCartEmailsDefaults.TaskType);
             if (task != null)
                 await scheduleTaskService.DeleteTaskAsync(task);
 
             //message template
             var messageTemplateService = EngineContext.Current.Resolve<IMessageTemplateService>();
-            foreach (var name in new[] { "AbandonedCart1", "AbandonedCart2", "AbandonedCart3" })
+            foreach (var (name, _, _) in AbandonedCartEmailsDefaults.MessageTemplateDefinitions)
             {
                 var messageTemplates = await messageTemplateService.GetMessageTemplatesByNameAsync(name);
                 foreach (var messageTemplate in messageTemplates)

@@ -1,4 +1,3 @@
-using Nop.Services.Catalog;
 using Nop.Services.Customers;
 using Nop.Services.Orders;
 using MelveVo.Plugin.Misc.AbandonedCartEmails.Logger;

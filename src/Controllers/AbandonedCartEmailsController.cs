@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Nop.Core.Domain.Messages;
 using Nop.Core.Domain.Orders;
-using Nop.Services;
 using Nop.Services.Common;
 using Nop.Services.Customers;
 using Nop.Services.Helpers;
@@ -143,7 +142,7 @@ namespace MelveVo.Plugin.Misc.AbandonedCartEmails.Controllers
         {
             if (messageId == 0)
             {
-                return "Nop.Plugin.MelveVo.AbandonedCart.Abandoned.NotApplicable";
+                return await _localizationService.GetResourceAsync("Nop.Plugin.MelveVo.AbandonedCart.Abandoned.NotApplicable");
             }
             if (email == null)
             {
@@ -196,7 +195,7 @@ namespace MelveVo.Plugin.Misc.AbandonedCartEmails.Controllers
             var model = await PrepareAbandonedCartItemSearchModelAsync(new AbandonedCartItemSearchModel());
 
 
-            return View(WrapHtmlContent("List"), model);
+            return View("~/Plugins/MelveVo.Plugin.Misc.AbandonedCartEmails/Views/List.cshtml", model);
         }
 
         [HttpPost]

@@ -14,7 +14,6 @@ using Nop.Services.Localization;
 using Nop.Services.Messages;
 using Nop.Services.Security;
 using Nop.Web.Areas.Admin.Controllers;
-using Nop.Web.Framework.Mvc.Filters;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;
 
@@ -266,9 +265,9 @@ namespace MelveVo.Plugin.Misc.AbandonedCartEmails.Controllers
             await PrepareAvailableEmailAccountsAsync(model);
             await PrepareAvailablePeriodTimesAsync(model);
 
-            model.EditTemplateUrl1 = await GetEditTemplateUrlAsync("ZENDATRA.CampaignWarmUpTheCart.BeforeOrderMessage");
-            model.EditTemplateUrl2 = await GetEditTemplateUrlAsync("ZENDATRA.CampaignWarmUpTheCart.BeforeOrderMessage2");
-            model.EditTemplateUrl3 = await GetEditTemplateUrlAsync("ZENDATRA.CampaignWarmUpTheCart.BeforeOrderMessage3");
+            model.EditTemplateUrl1 = await GetEditTemplateUrlAsync(AbandonedCartEmailsDefaults.MessageTemplateName1);
+            model.EditTemplateUrl2 = await GetEditTemplateUrlAsync(AbandonedCartEmailsDefaults.MessageTemplateName2);
+            model.EditTemplateUrl3 = await GetEditTemplateUrlAsync(AbandonedCartEmailsDefaults.MessageTemplateName3);
             model.LicenseStatus = await _testDataPlugin.GetLicenseStatusAsync();
             model.StoreUrl = await _testDataPlugin.GetStoreUrlAsync();
             model.TrialPeriodEnd = _testDataPlugin.GetTrialPeriodEnd();

@@ -15,7 +15,7 @@ using Nop.Services.Stores;
 namespace MelveVo.Plugin.Misc.AbandonedCartEmails.Services
 {
     /// <summary>
-    /// Sends reminder emails for abandoned carts using the AbandonedCartReminder1/2/3 message templates.
+    /// Sends reminder emails for abandoned carts using the AbandonedCartEmailsDefaults.MessageTemplateName1/2/3 message templates.
     /// </summary>
     public class AbandonedCartEmailSender : IAbandonedCartEmailSender
     {
@@ -80,9 +80,9 @@ namespace MelveVo.Plugin.Misc.AbandonedCartEmails.Services
         {
             return slot switch
             {
-                1 => "AbandonedCartReminder1",
-                2 => "AbandonedCartReminder2",
-                3 => "AbandonedCartReminder3",
+                1 => AbandonedCartEmailsDefaults.MessageTemplateName1,
+                2 => AbandonedCartEmailsDefaults.MessageTemplateName2,
+                3 => AbandonedCartEmailsDefaults.MessageTemplateName3,
                 _ => null,
             };
         }
