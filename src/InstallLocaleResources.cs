@@ -71,7 +71,7 @@ namespace MelveVo.Plugin.Misc.AbandonedCartEmails
 
         public static async Task InstallAsync()
         {
-            await EngineContext.Current.Resolve<ILocalizationService>().AddOrUpdateLocaleResourceAsync(_resources);
+            await UpdateAsync();
         }
 
         /// <summary>
