@@ -26,7 +26,7 @@ public class IndexMigration : Migration
         {
             Create.Index("IX_ZENDATRA_ACI_Customer_Since")
                 .OnTable(TableName)
-                .OnColumn("ProductId").Ascending()
+                .OnColumn("CustomerId").Ascending()
                 .OnColumn("AbandonedCartSinceUtc").Ascending();
         }
     }
