@@ -31,7 +31,7 @@ public class AbandonedCartEmailsConsumer :
     private readonly IShoppingCartService _shoppingCartService;
     private readonly AbandonedCartEmailsSettings _settings;
     private readonly ZENDATRALogger _zendatraLogger;
-    private readonly bool show_info;
+    private readonly bool _showDebugInfo;
 
     public AbandonedCartEmailsConsumer(
         IAbandonedCartEmailSender emailSender,
@@ -48,7 +48,7 @@ public class AbandonedCartEmailsConsumer :
         _orderService = orderService;
         _shoppingCartService = shoppingCartService;
         _settings = settings;
-        show_info = settings.showDebugInfo;
+        _showDebugInfo = settings.showDebugInfo;
         _zendatraLogger = zendatraLogger;
     }
 
@@ -56,7 +56,7 @@ public class AbandonedCartEmailsConsumer :
 
     private async Task LogAsync(string message)
     {
-        if (show_info)
+        if (_showDebugInfo)
             await _zendatraLogger.LogMessageAsync(message);
     }
 

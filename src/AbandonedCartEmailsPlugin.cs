@@ -22,7 +22,7 @@ namespace MelveVo.Plugin.Misc.AbandonedCartEmails
     {
         #region Fields
 
-        private readonly IWebHelper fx;
+        private readonly IWebHelper _webHelper;
  
         #endregion
 
@@ -30,7 +30,7 @@ namespace MelveVo.Plugin.Misc.AbandonedCartEmails
 
         public AbandonedCartEmailsPlugin(IWebHelper webHelper)
         {
-            fx = webHelper;
+            _webHelper = webHelper;
         }
 
         #endregion
@@ -39,7 +39,7 @@ namespace MelveVo.Plugin.Misc.AbandonedCartEmails
         #region Methods
         public override string GetConfigurationPageUrl()
         {
-            return fx.GetStoreLocation() + "Admin/AbandonedCartEmailsSettings/Configure";
+            return _webHelper.GetStoreLocation() + "Admin/AbandonedCartEmailsSettings/Configure";
         }
        
       
@@ -163,9 +163,9 @@ namespace MelveVo.Plugin.Misc.AbandonedCartEmails
             var defaultEmailAccount = emailAccounts.FirstOrDefault();
 
 
-            foreach ((string Name, string Subject, string Body) in AbandonedCartEmailsDefaults.MessageTemplateDefinitions)
+            foreach (var (name, subject, body) in AbandonedCartEmailsDefaults.MessageTemplateDefinitions)
             {
-                await AddTemplateIfMissingAsync(messageTemplateService, defaultEmailAccount, Name, Subject, Body);
+                await AddTemplateIfMissingAsync(messageTemplateService, defaultEmailAccount, name, subject, body);
             }
 
             await base.InstallAsync();

@@ -119,7 +119,7 @@ namespace MelveVo.Plugin.Misc.AbandonedCartEmails
 
         #region HandlingCheckout
 
-        private async Task HandleReminderEmailSlot(
+        private async Task HandleReminderEmailSlotAsync(
             int slot, // 1, 2, 3
             bool enabledFlag,
             int waitTime,
@@ -359,9 +359,9 @@ namespace MelveVo.Plugin.Misc.AbandonedCartEmails
                     }
                     else
                     {
-                        await HandleReminderEmailSlot(1,settings.EnabledEmail1, settings.WaitTime1, settings.PeriodTime1, store.Id, settings, runStartUtc);
-                        await HandleReminderEmailSlot(2,settings.EnabledEmail2, settings.WaitTime2, settings.PeriodTime2, store.Id, settings, runStartUtc);
-                        await HandleReminderEmailSlot(3,settings.EnabledEmail3, settings.WaitTime3, settings.PeriodTime3, store.Id, settings, runStartUtc);
+                        await HandleReminderEmailSlotAsync(1,settings.EnabledEmail1, settings.WaitTime1, settings.PeriodTime1, store.Id, settings, runStartUtc);
+                        await HandleReminderEmailSlotAsync(2,settings.EnabledEmail2, settings.WaitTime2, settings.PeriodTime2, store.Id, settings, runStartUtc);
+                        await HandleReminderEmailSlotAsync(3,settings.EnabledEmail3, settings.WaitTime3, settings.PeriodTime3, store.Id, settings, runStartUtc);
                     }
 
                     // Cleanup runs for every store, enabled or not.

@@ -138,7 +138,7 @@ namespace MelveVo.Plugin.Misc.AbandonedCartEmails.Controllers
 
             return searchModel;
         }
-        private async Task<string> GetMessageHTML(int messageId, QueuedEmail email)
+        private async Task<string> GetMessageHTMLAsync(int messageId, QueuedEmail email)
         {
             if (messageId == 0)
             {
@@ -166,7 +166,7 @@ namespace MelveVo.Plugin.Misc.AbandonedCartEmails.Controllers
             return "<a target='_blank' href='" + messageLink + "'>" + statusText + "</a>";
         }
 
-        private async Task<string> GetOrderHTML(int orderId, Order order)
+        private async Task<string> GetOrderHTMLAsync(int orderId, Order order)
         {
             if (orderId == 0)
             {
@@ -328,10 +328,10 @@ namespace MelveVo.Plugin.Misc.AbandonedCartEmails.Controllers
                     Message2Id = x.Message2Id,
                     Message3Id = x.Message3Id,
                     OrderId = x.OrderId,
-                    Message1HTML = await GetMessageHTML(x.Message1Id, x.Message1Id > 0 && emailQueue.TryGetValue(x.Message1Id, out var e1) ? e1 : null),
-                    Message2HTML = await GetMessageHTML(x.Message2Id, x.Message2Id > 0 && emailQueue.TryGetValue(x.Message2Id, out var e2) ? e2 : null),
-                    Message3HTML = await GetMessageHTML(x.Message3Id, x.Message3Id > 0 && emailQueue.TryGetValue(x.Message3Id, out var e3) ? e3 : null),
-                    OrderHTML = await GetOrderHTML(x.OrderId, x.OrderId > 0 && orders.TryGetValue(x.OrderId, out var o) ? o : null),
+                    Message1HTML = await GetMessageHTMLAsync(x.Message1Id, x.Message1Id > 0 && emailQueue.TryGetValue(x.Message1Id, out var e1) ? e1 : null),
+                    Message2HTML = await GetMessageHTMLAsync(x.Message2Id, x.Message2Id > 0 && emailQueue.TryGetValue(x.Message2Id, out var e2) ? e2 : null),
+                    Message3HTML = await GetMessageHTMLAsync(x.Message3Id, x.Message3Id > 0 && emailQueue.TryGetValue(x.Message3Id, out var e3) ? e3 : null),
+                    OrderHTML = await GetOrderHTMLAsync(x.OrderId, x.OrderId > 0 && orders.TryGetValue(x.OrderId, out var o) ? o : null),
 
                 };
 

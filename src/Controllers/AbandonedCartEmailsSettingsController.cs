@@ -45,7 +45,7 @@ namespace MelveVo.Plugin.Misc.AbandonedCartEmails.Controllers
             IStoreContext storeContext,
             IWebHelper webHelper,
             AbandonedCartEmailsSettings settings,
-            TestDataPlugin vsn,
+            TestDataPlugin testDataPlugin,
             ZENDATRALogger zendatraLogger)
         {
             _emailAccountService = emailAccountService;
@@ -57,7 +57,7 @@ namespace MelveVo.Plugin.Misc.AbandonedCartEmails.Controllers
             _staticCacheManager = staticCacheManager;
             _storeContext = storeContext;
             _webHelper = webHelper;
-            _testDataPlugin = vsn;
+            _testDataPlugin = testDataPlugin;
             _showDebugInfo = settings.showDebugInfo;
             _zendatraLogger = zendatraLogger;
         }
