@@ -81,7 +81,7 @@ public class AbandonedCartEmailsConsumer :
 
     private async Task<bool> CustomerHasRecentOrderAsync(AbandonedCartItem item)
     {
-        var since = DateTime.UtcNow.AddMinutes(-15);
+        var since = DateTime.UtcNow.AddMinutes(-AbandonedCartEmailsDefaults.OrderLookbackMinutes);
         if (item.CreatedOnUtc > since)
             since = item.CreatedOnUtc;
 
@@ -172,7 +172,7 @@ public class AbandonedCartEmailsConsumer :
         if (existing is null)
             return;
 
-        if (DateTime.UtcNow - existing.CreatedOnUtc <= TimeSpan.FromSeconds(60))
+        if (DateTime.UtcNow - existing.CreatedOnUtc <= TimeSpan.FromSeconds(AbandonedCartEmailsDefaults.RefreshDebounceSeconds))
             return;
 
         existing.CreatedOnUtc = DateTime.UtcNow;

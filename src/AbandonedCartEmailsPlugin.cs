@@ -137,7 +137,7 @@ namespace MelveVo.Plugin.Misc.AbandonedCartEmails
 
                 SerialNumber = "",
                 showDebugInfo = false,
-                Version = 104
+                Version = PluginLog.ReleaseVersion
             };
           
             await EngineContext.Current.Resolve<ISettingService>().SaveSettingAsync(settings);
@@ -220,9 +220,9 @@ namespace MelveVo.Plugin.Misc.AbandonedCartEmails
         {
             var settingsService = EngineContext.Current.Resolve<ISettingService>();
             var settings = EngineContext.Current.Resolve<AbandonedCartEmailsSettings>();
-            if (settings.Version < 104)
+            if (settings.Version < PluginLog.ReleaseVersion)
             {
-                settings.Version = 104;
+                settings.Version = PluginLog.ReleaseVersion;
                 await settingsService.SaveSettingAsync(settings);
             }            
             await InstallLocaleResources.UpdateAsync();

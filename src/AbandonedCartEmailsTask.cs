@@ -143,7 +143,7 @@ namespace MelveVo.Plugin.Misc.AbandonedCartEmails
                 slot,
                 waitTimeDate,
                 storeId,
-                25);
+                AbandonedCartEmailsDefaults.MaxEmailsPerRun);
 
             if (items == null || !items.Any())
                 return;
@@ -214,7 +214,7 @@ namespace MelveVo.Plugin.Misc.AbandonedCartEmails
 
                 // Purchase check: look for an order of this customer placed since the cart was tracked,
                 // but not earlier than 15 minutes before this run started.
-                var baselineUtc = runStartUtc.AddMinutes(-15);
+                var baselineUtc = runStartUtc.AddMinutes(-AbandonedCartEmailsDefaults.OrderLookbackMinutes);
                 if (item.CreatedOnUtc > baselineUtc)
                     baselineUtc = item.CreatedOnUtc;
 

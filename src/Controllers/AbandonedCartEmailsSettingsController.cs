@@ -152,7 +152,7 @@ namespace MelveVo.Plugin.Misc.AbandonedCartEmails.Controllers
             settings = await _settingService.LoadSettingAsync<AbandonedCartEmailsSettings>(0);
             settings.showDebugInfo = model.showDebugInfo;
             settings.SerialNumber = model.SerialNumber;
-            settings.Version = 104;
+            settings.Version = PluginLog.ReleaseVersion;
             await _settingService.SaveSettingAsync(settings, x => x.showDebugInfo, 0, false);
             await _settingService.SaveSettingAsync(settings, x => x.SerialNumber, 0, false);
             await _settingService.SaveSettingAsync(settings, x => x.Version, 0, false);

@@ -33,13 +33,13 @@ public class IndexMigration : Migration
 
     public override void Down()
     {
-        if (!Schema.Table("ZENDATRA_AbandonedCartItem").Exists())
+        if (!Schema.Table(TableName).Exists())
             return;
 
-        if (Schema.Table("ZENDATRA_AbandonedCartItem").Index("IX_ZENDATRA_ACI_Rule_Customer_Product").Exists())
-            Delete.Index("IX_ZENDATRA_ACI_Rule_Customer_Product").OnTable("ZENDATRA_AbandonedCartItem");
+        if (Schema.Table(TableName).Index("IX_ZENDATRA_ACI_Rule_Customer_Product").Exists())
+            Delete.Index("IX_ZENDATRA_ACI_Rule_Customer_Product").OnTable(TableName);
 
-        if (Schema.Table("ZENDATRA_AbandonedCartItem").Index("IX_ZENDATRA_ACI_Customer_Since").Exists())
-            Delete.Index("IX_ZENDATRA_ACI_Customer_Since").OnTable("ZENDATRA_AbandonedCartItem");
+        if (Schema.Table(TableName).Index("IX_ZENDATRA_ACI_Customer_Since").Exists())
+            Delete.Index("IX_ZENDATRA_ACI_Customer_Since").OnTable(TableName);
     }
 }

@@ -242,7 +242,7 @@ namespace MelveVo.Plugin.Misc.AbandonedCartEmails.Services
                 var queuedEmail = await _queuedEmailService.GetQueuedEmailByIdAsync(queuedEmailId);
                 if (queuedEmail != null)
                 {
-                    var minSendDate = DateTime.UtcNow.AddMinutes(5);
+                    var minSendDate = DateTime.UtcNow.AddMinutes(AbandonedCartEmailsDefaults.SendGracePeriodMinutes);
                     if (injectedDelay || (!queuedEmail.DontSendBeforeDateUtc.HasValue || queuedEmail.DontSendBeforeDateUtc.Value < minSendDate))
                     {
                         queuedEmail.DontSendBeforeDateUtc = minSendDate;

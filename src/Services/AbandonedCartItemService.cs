@@ -70,7 +70,7 @@ public class AbandonedCartItemService : IAbandonedCartItemService
     public virtual async Task<bool> TryMarkReminderSentAsync(int id, int slot, int queuedEmailId)
     {
         var query = _repository.Table.Where(item => item.Id == id && item.OrderId == 0);
-        var sentStatusId = 3;
+        var sentStatusId = (int)AbandonedCartStatus.Sent;
 
         var affected = slot switch
         {
