@@ -13,7 +13,6 @@ using System.Threading.Tasks;
 using MelveVo.Plugin.Misc.AbandonedCartEmails.Domain;
 using MelveVo.Plugin.Misc.AbandonedCartEmails.Services;
 using Nop.Core.Domain.Orders;
-using AbandonedCartStatus = MelveVo.Plugin.Misc.AbandonedCartEmails.Domain.AbandonedCartStatus;
 
 namespace MelveVo.Plugin.Misc.AbandonedCartEmails
 {

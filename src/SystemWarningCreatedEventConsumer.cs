@@ -1,4 +1,3 @@
-using MelveVo.Plugin.Misc.AbandonedCartEmails;
 using Nop.Services.Events;
 using Nop.Web.Areas.Admin.Models.Common;
 using System.Threading.Tasks;

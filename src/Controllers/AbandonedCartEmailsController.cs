@@ -353,7 +353,7 @@ namespace MelveVo.Plugin.Misc.AbandonedCartEmails.Controllers
 
             if (customer == null)
             {
-                var noProducts = new PagedList<Nop.Core.Domain.Orders.ShoppingCartItem>(new List<Nop.Core.Domain.Orders.ShoppingCartItem>(), 0, searchModel.PageSize);
+                var noProducts = new PagedList<ShoppingCartItem>(new List<ShoppingCartItem>(), 0, searchModel.PageSize);
 
                 var emptyModel = new ShoppingCartItemListModel().PrepareToGrid(searchModel, noProducts, () =>
                 {
@@ -363,7 +363,7 @@ namespace MelveVo.Plugin.Misc.AbandonedCartEmails.Controllers
             }
 
 
-            searchModel.ShoppingCartType = Nop.Core.Domain.Orders.ShoppingCartType.ShoppingCart;
+            searchModel.ShoppingCartType = ShoppingCartType.ShoppingCart;
 
             var model = await _shoppingCartModelFactory.PrepareShoppingCartItemListModelAsync(searchModel, customer);
 

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Misc.AbandonedCartEmails.Logger;
 using MelveVo.Plugin.Misc.AbandonedCartEmails.Models;
-using MelveVo.Plugin.Misc.AbandonedCartEmails;
+using MelveVo.Plugin.Misc.AbandonedCartEmails.Domain;
 using Nop.Core;
 using Nop.Core.Caching;
 using Nop.Core.Domain.Messages;
@@ -124,13 +124,13 @@ namespace MelveVo.Plugin.Misc.AbandonedCartEmails.Controllers
             settings.ClearMessageDays = model.ClearMessageDays;
             settings.EnabledEmail1 = model.EnabledEmail1;
             settings.WaitTime1 = model.WaitTime1;
-            settings.PeriodTime1 = (AbandonedCartEmails.Domain.PeriodTime)model.PeriodTime1;
+            settings.PeriodTime1 = (PeriodTime)model.PeriodTime1;
             settings.EnabledEmail2 = model.EnabledEmail2;
             settings.WaitTime2 = model.WaitTime2;
-            settings.PeriodTime2 = (AbandonedCartEmails.Domain.PeriodTime)model.PeriodTime2;
+            settings.PeriodTime2 = (PeriodTime)model.PeriodTime2;
             settings.EnabledEmail3 = model.EnabledEmail3;
             settings.WaitTime3 = model.WaitTime3;
-            settings.PeriodTime3 = (AbandonedCartEmails.Domain.PeriodTime)model.PeriodTime3;
+            settings.PeriodTime3 = (PeriodTime)model.PeriodTime3;
 
             /* We do not clear cache after each setting update.
              * This behavior can increase performance because cached settings will not be cleared 
@@ -329,7 +329,7 @@ namespace MelveVo.Plugin.Misc.AbandonedCartEmails.Controllers
         {
             //prepare select list items
             model.AvailablePeriodTimes = new List<SelectListItem>();
-            foreach (AbandonedCartEmails.Domain.PeriodTime item in Enum.GetValues(typeof(AbandonedCartEmails.Domain.PeriodTime)))
+            foreach (PeriodTime item in Enum.GetValues(typeof(PeriodTime)))
                 model.AvailablePeriodTimes.Add(new SelectListItem
                 {
                     Text = await _localizationService.GetLocalizedEnumAsync(item),
